@@ -483,7 +483,10 @@ namespace Agilent.Sa.EmbedX
             // The static flag limits license startup to one run per process, however many times
             // the host is constructed.
             if (!_licenseComponentsStarted)
-                    StartLicenseComponents(0);
+            {
+                StartLicenseComponents(0);
+                _licenseComponentsStarted = true;
+            }
 
             watch.Start();
             _msgService = new MessageService(_scpiStatusSystem);
@@ -995,7 +998,7 @@ namespace Agilent.Sa.EmbedX
         /// </summary>
         public void CreateXHost(string modelName, IPhysicsServer physicsServer, string physicsId, int requestedHiSLIPDeviceNumber = 0, int requestedScpiPort = -1, int requestedTelnetPort = -1, string[] args = null)
         {
-            Construct(modelName, physicsServer, physicsId, requestedScpiPort, requestedTelnetPort, requestedHiSLIPDeviceNumber, args);
+            Construct(modelName, physicsServer, physicsId, requestedScpiPort, requestedTelnetPort, requestedHiSLIPDeviceNumber, args ?? new string[0]);
         }
 
         public bool IsDisplayCreated
