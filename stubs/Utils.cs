@@ -30,13 +30,9 @@ namespace Agilent.SA.Utils
 
         public static bool TryGetKeyValue(string key, string valueName, string subKey, out string value, string fallback, bool logMissing)
         {
-            bool found = TryGetKeyValue(Path.Combine(key, subKey).Replace('/', '\\'), valueName, out value);
+            bool found = TryGetKeyValue(key + "\\" + subKey, valueName, out value);
             if (!found)
-            {
                 value = fallback;
-                if (logMissing)
-                    MessageLogger.Instance.Publish("RegHelper: no value " + valueName + " in " + key, EventLogEntryType.Warning);
-            }
             return found;
         }
     }
