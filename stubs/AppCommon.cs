@@ -118,8 +118,9 @@ namespace Agilent.SA.AppCommon
 
         protected PhysicsRequestFactory PreparePhysics(Arguments args)
         {
-            InstrumentServiceProvider.AddService<IAlignmentService>(new AlignmentService());
-            return new PhysicsRequestFactory(null);
+            PhysicsRequestFactory factory = new PhysicsRequestFactory(null);
+            StartAlignmentService(factory);
+            return factory;
         }
 
         protected void StartAlignmentService(PhysicsRequestFactory factory)
