@@ -1152,6 +1152,7 @@ namespace Agilent.Sa.EmbedX
                 return;
 
             p.WaitForExit();
+            p.Dispose();
         }
     }
 }
