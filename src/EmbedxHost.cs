@@ -394,7 +394,7 @@ namespace Agilent.Sa.EmbedX
 
             // The copy runs as a separate process while the startup below continues. It is waited
             // on near the end of this method, before the host is marked running.
-            Process teremtatorProcess = CopyMasterToMyDocuments();
+            Process copyProcess = CopyMasterToMyDocuments();
 
             InitializeMdnsEnabledState();
 
@@ -437,8 +437,8 @@ namespace Agilent.Sa.EmbedX
             InstrumentServiceProvider.AddService<IScpiInfo>(scpiInfo);
 
             _scpiStatusSystem = new ScpiStatusSystem(false, false);
-            CodeTimer.Timer wredLadyGaga = new CodeTimer.Timer();
-            InstrumentServiceProvider.AddService(wredLadyGaga);
+            CodeTimer.Timer codeTimer = new CodeTimer.Timer();
+            InstrumentServiceProvider.AddService(codeTimer);
             try
             {
                 // A failure to register the message catalog is only traced. Startup continues
@@ -663,7 +663,7 @@ namespace Agilent.Sa.EmbedX
             alignmentService.StartAutoAlignSystem(null);
 
             // Both background jobs must finish before the host reports that it is running.
-            CopyMasterToMyDocumentsWaitForCompletion(teremtatorProcess);
+            CopyMasterToMyDocumentsWaitForCompletion(copyProcess);
             prepareSysLevelArrayManagers.WaitNonblockingUI();
             _isRunning = true;
 
