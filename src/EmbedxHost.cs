@@ -458,12 +458,12 @@ namespace Agilent.Sa.EmbedX
                 RequiredServicesChecker.WaitUntilReady();
                 if (ProductFamilyEnum.ProductFamilyVXT == prodFamily)
                 {
-                    string instFirmwareVersionstr = string.Empty;
+                    string instFirmwarePath = string.Empty;
                     // The last argument is a fallback path that is used when the registry value is
                     // absent. The result is handed to the common services check below.
-                    RegHelper.TryGetKeyValue(RegistryKeys.HKLM_Common, "FirmwarePath", prodFamily.ToString(), out instFirmwareVersionstr, @"C:\Program Files\KeySight\X-Series\MTRX\Infrastructure", false);
+                    RegHelper.TryGetKeyValue(RegistryKeys.HKLM_Common, "FirmwarePath", prodFamily.ToString(), out instFirmwarePath, @"C:\Program Files\KeySight\X-Series\MTRX\Infrastructure", false);
                     // For non-critical APO, only checking InstCommonServices
-                    if (RequiredServicesChecker.EnsureInstCommonServicesRunning(30, EventLogEntryType.Error, instFirmwareVersionstr))
+                    if (RequiredServicesChecker.EnsureInstCommonServicesRunning(30, EventLogEntryType.Error, instFirmwarePath))
                     {
                         AnnounceStartToCommonServices();
                     }
