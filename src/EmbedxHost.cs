@@ -759,7 +759,7 @@ namespace Agilent.Sa.EmbedX
                 // empty.
                 if (ProductFamilyEnum.ProductFamilyM90XA == prodFamily)
                 {
-                     _windowTitle = "Keysight M90XA          " +_physicsId + "";
+                     _windowTitle = "Keysight M90XA          " + _physicsId;
                 }
 
                 _mainForm = new EmbedxHostWpf(modelNumber, disableCloseButton) {
@@ -1070,9 +1070,7 @@ namespace Agilent.Sa.EmbedX
             int directoriesChecked = 0;
             int filesChecked = 0;
 
-            bool result = DirectoryNeedsCopy(new DirectoryInfo(srcDir), new DirectoryInfo(dstDir), ref directoriesChecked, ref filesChecked);
-
-            return result;
+            return DirectoryNeedsCopy(new DirectoryInfo(srcDir), new DirectoryInfo(dstDir), ref directoriesChecked, ref filesChecked);
         }
 
         /// <summary>
