@@ -1046,7 +1046,7 @@ namespace Agilent.Sa.EmbedX
             // copy. The XCOPY flags cover subfolders, including empty ones (/S /E), keep going
             // past errors (/C), treat the destination as a folder (/I), copy hidden files (/H),
             // overwrite read-only files (/R), keep attributes (/K), and skip prompts (/Y).
-            startInfo.FileName = "CMD.exe ";
+            startInfo.FileName = "CMD.exe";
             startInfo.RedirectStandardInput = false;
             startInfo.RedirectStandardOutput = false;
             startInfo.RedirectStandardError = false;
