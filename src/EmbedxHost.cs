@@ -272,7 +272,7 @@ namespace Agilent.Sa.EmbedX
                 {
                     // The argument count is recorded so that growth afterwards shows whether a
                     // matching configured module was found in the requested chassis and slot.
-                    int numArgsBeforeDVBcheck = args.Length;
+                    int numArgsBeforeModuleCheck = args.Length;
                     foreach (IProcessConfigMaintenance procConfig in xSAConfiguration.MaintenanceInstance.Configs.Values)
                     {
                         if (procConfig.HWStatus != HWStatusEnum.HWnoConfig &&
@@ -289,7 +289,7 @@ namespace Agilent.Sa.EmbedX
                     // No matching module was found in the requested chassis and slot. A message is
                     // shown and construction returns early, which leaves the host not running
                     // (IsRunning stays false).
-                    if (numArgsBeforeDVBcheck == args.Length)
+                    if (numArgsBeforeModuleCheck == args.Length)
                     {
                         MessageBox.Show(String.Format("No installed module is found in chassis {0} slot {1}", chassisNumber, slotNumber), "Invalid PXI Address", MessageBoxButtons.OK);
                         return;
